@@ -1,0 +1,14 @@
+using System.Windows;
+using System.Windows.Controls;
+using PcCleaner.ViewModels;
+
+namespace PcCleaner.Views;
+
+public partial class CleanerView : UserControl
+{
+    public CleanerView()
+    {
+        // Loads the page's XAML; without it the page shows nothing.
+        InitializeComponent();
+    }
+}
