@@ -21,7 +21,7 @@ public static class Dialog
     /// Returns the ShowDialog result; Confirm treats null (the window was closed) the same as
     /// cancel.
     /// </summary>
-    private static bool? Open(DialogWindow window)
+    internal static bool? Open(Window window)
     {
         // Dialogen ska centreras över det fönster som användaren jobbar i,
         // så den inte hamnar bakom PcCleaner.

@@ -1,5 +1,4 @@
 using PcCleaner.Core;
-using PcCleaner.Models;
 using PcCleaner.Mvvm;
 
 namespace PcCleaner.ViewModels;

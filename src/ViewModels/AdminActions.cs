@@ -1,7 +1,6 @@
 using System.Windows;
 using PcCleaner.Core;
 using PcCleaner.Dialogs;
-using PcCleaner.Models;
 
 namespace PcCleaner.ViewModels;
 

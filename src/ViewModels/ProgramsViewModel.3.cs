@@ -324,7 +324,7 @@ public sealed class ProgramsViewModel : ObservableObject, ILoadOnDemand
         }
 
         if (Dialog.Confirm("Listan är sparad", $"{rows.Count} program sparades i\n{dialog.FileName}",
-                "Öppna filen", okKind: DialogKind.Success, cancelText: "Stäng"))
+                "Öppna filen", kind: DialogKind.Success, cancelText: "Stäng"))
         {
             UpdateViewModel.OpenUrl(dialog.FileName);
         }
