@@ -56,12 +56,14 @@ public sealed class CleanCategoryViewModel : ObservableObject
         get => _state;
         private set
         {
-            // StatusText and IsWorking are derived from State, so they are only raised when State
-            // actually changes.
+            // StatusText, IsWorking and the found counts are derived from State, so they are only
+            // raised when State actually changes.
             if (SetProperty(ref _state, value))
             {
                 OnPropertyChanged(nameof(StatusText));
                 OnPropertyChanged(nameof(IsWorking));
+                OnPropertyChanged(nameof(FoundBytes));
+                OnPropertyChanged(nameof(FoundFiles));
             }
         }
     }

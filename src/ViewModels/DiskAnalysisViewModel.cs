@@ -244,6 +244,8 @@ public sealed class DiskAnalysisViewModel : ObservableObject
         catch (OperationCanceledException)
         {
             StatusText = "Analysen avbröts.";
+            // The list was cleared when the scan began; the previous result, if any, is shown again.
+            RefreshEntries();
         }
         finally
         {

@@ -58,10 +58,10 @@ public sealed class UpdatesViewModel : ObservableObject, ILoadOnDemand
     }
 
     /// <summary>
-    /// Items that have no status yet, or whose status starts with "Misslyckades", still count as
-    /// available; anything that got another status is left out.
+    /// Items that have no status yet, were cancelled ("Avbrutet"), or whose status starts with
+    /// "Misslyckades", still count as available; anything that got another status is left out.
     /// </summary>
-    public int AvailableCount => Items.Count(i => i.Status.Length == 0 || i.Status.StartsWith("Misslyckades", StringComparison.Ordinal));
+    public int AvailableCount => Items.Count(i => i.Status.Length == 0 || i.Status == "Avbrutet" || i.Status.StartsWith("Misslyckades", StringComparison.Ordinal));
 
     public string SummaryText
     {
