@@ -2,6 +2,9 @@ using System.Management;
 
 namespace PcCleaner.Core.SystemTools;
 
+/// <summary>Utfallet av att skapa en återställningspunkt: om den skapades och ett meddelande till användaren.</summary>
+public sealed record RestorePointResult(bool Created, string Message);
+
 /// <summary>
 /// Skapar en systemåterställningspunkt via WMI (root\default :: SystemRestore) innan systemrensning.
 /// </summary>

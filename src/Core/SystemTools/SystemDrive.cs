@@ -2,9 +2,6 @@ using System.IO;
 
 namespace PcCleaner.Core.SystemTools;
 
-/// <summary>Utfallet av att skapa en återställningspunkt: om den skapades och ett meddelande till användaren.</summary>
-public sealed record RestorePointResult(bool Created, string Message);
-
 /// <summary>
 /// Systemenheten (den enhet Windows är installerat på) och dess lediga utrymme.
 /// </summary>
