@@ -66,9 +66,9 @@ public static class ScheduledTasks
     private static object CreateService()
     {
         // Connect with no arguments uses the local machine and the current user.
-        object service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service")
+        dynamic service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service")
             ?? throw new InvalidOperationException("Schemaläggaren finns inte."))!;
-        ((dynamic)service).Connect();
+        service.Connect();
 
         return service;
     }

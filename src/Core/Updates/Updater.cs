@@ -79,7 +79,7 @@ public static class Updater
         if (root.TryGetProperty("tag_name", out var tag))
         {
             // GitHub Releases-API:n: taggen och den bifogade setup-exe:n.
-            var url = (string?)null;
+            string? url = null;
             if (root.TryGetProperty("assets", out var assets))
                 foreach (var a in assets.EnumerateArray())
                 {
